@@ -8,6 +8,15 @@ using Microsoft.Win32;
 
 namespace GarsaDex
 {
+    /// <summary>Lesender Zugriff auf einen Registrierschlüssel (Consent.Read und MakeEntry).</summary>
+    public interface IRegKey : IDisposable
+    {
+        string[] SubKeyNames();
+        string[] ValueNames();
+        object GetValue(string name);
+        IRegKey Open(string sub);
+    }
+
     /// <summary>
     /// Read-only wrapper around one registry key; instances come only from OpenConsentStore or
     /// Open, so every wrapped key is opened without write access.
@@ -502,6 +511,17 @@ namespace GarsaDex
             else h.Append(" Es ist eine Store-App (Paket " + e.Key + ").");
             if (e.Source == "System") h.Append(" Der Eintrag stammt aus dem systemweiten Teil der Windows-Einstellungen.");
             return h.ToString();
+        }
+
+        // Kurzbericht zum Weitergeben: nur Anzahlen je Berechtigung, keine Programmnamen, Pfade oder Hinweise.
+        public static string ShareableSummary(IEnumerable<AccessEntry> entries, int warningCount)
+        {
+            var sb = new StringBuilder("DW Wer hört zu - Kurzbericht\r\n");
+            foreach (var g in entries.GroupBy(e => e.CapabilityLabel))
+                sb.Append(g.Key + ": " + g.Count() + " Einträge, davon " + g.Count(e => e.InUse) + " ohne gespeichertes Ende\r\n");
+            sb.Append("Lesehinweise: " + warningCount + "\r\n");
+            sb.Append("Windows protokolliert nicht alle Zugriffe.\r\n");
+            return sb.ToString();
         }
 
         // Hinweis auf insgesamt ausgeschalteten Zugriff.

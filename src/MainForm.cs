@@ -184,7 +184,7 @@ namespace GarsaDex
 
             foreach (Button disabled in new Button[] { btnCsv, btnSummary, btnRevoke, btnEnd })
                 disabled.Paint += Theme.PaintDisabledButton;
-            // CSV and summary become available only after Reload has read data successfully.
+            // The four action buttons become available only after Reload has read data successfully.
             btnSummary.AccessibleName = "Kurzbericht ohne Programm- oder Pfadnamen kopieren"; btnRevoke.Enabled = btnEnd.Enabled = btnCsv.Enabled = btnSummary.Enabled = false;
             status.Dock = DockStyle.Bottom; status.Height = 42; status.Padding = new Padding(8, 4, 0, 0);
             status.AccessibleName = "Lesestatus"; status.AccessibleRole = AccessibleRole.StatusBar;
@@ -285,7 +285,7 @@ namespace GarsaDex
             try
             {
                 last = Program.ReadNow(SelectedCaps());
-                btnSummary.Enabled = btnCsv.Enabled = true;
+                btnRevoke.Enabled = btnEnd.Enabled = btnSummary.Enabled = btnCsv.Enabled = true;
                 Fill();
             }
             catch (Exception ex)
