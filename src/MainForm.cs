@@ -188,9 +188,10 @@ namespace GarsaDex
             btnSummary.AccessibleName = "Kurzbericht ohne Programm- oder Pfadnamen kopieren"; btnRevoke.Enabled = btnEnd.Enabled = btnCsv.Enabled = btnSummary.Enabled = false;
             status.Dock = DockStyle.Bottom; status.Height = 42; status.Padding = new Padding(8, 4, 0, 0);
             status.AccessibleName = "Lesestatus"; status.AccessibleRole = AccessibleRole.StatusBar;
-            // A hidden button is set as CancelButton, so Escape calls Close. OnClosing treats that
-            // as a user close and hides the window to the tray.
-            btnEsc.Visible = false; btnEsc.Click += delegate { Close(); };
+            // A button of no size and without tab stop is set as CancelButton, so Escape calls Close
+            // (it is not hidden: PerformClick ignores a hidden button). OnClosing treats that as a
+            // user close and hides the window to the tray.
+            btnEsc.Size = Size.Empty; btnEsc.TabStop = false; btnEsc.Click += delegate { Close(); };
             CancelButton = btnEsc;
 
             Panel center = new Panel { Dock = DockStyle.Fill };

@@ -138,11 +138,11 @@ namespace GarsaDex.Tests
         }
 
         [Fact]
-        public void Closing_HidesToTray_AnzeigenShows_BeendenEnds()
+        public void Escape_HidesToTray_AnzeigenShows_BeendenEnds()
         {
             WithWindow(f =>
             {
-                f.Close();
+                typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { Keys.Escape });
                 Pump();
                 Assert.False(f.Visible);
                 Assert.False(f.IsDisposed);
