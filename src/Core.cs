@@ -322,8 +322,8 @@ namespace GarsaDex
             IRegKey capKey = null;
             try
             {
-                // The capability key opened here and the subkeys opened below are not disposed in
-                // this method.
+                // The capability key opened here is disposed in finally, each subkey opened below
+                // at the end of its block.
                 capKey = root.Open(cap); if (capKey == null) return;
                 var val = capKey.GetValue("Value") as string ?? "";
                 if (isUser) st.UserValue = val; else st.MachineValue = val;
@@ -338,17 +338,17 @@ namespace GarsaDex
                         // treated as a Store package.
                         if (string.Equals(name, "NonPackaged", StringComparison.OrdinalIgnoreCase))
                         {
-                            var np = capKey.Open(name);
+                            using var np = capKey.Open(name);
                             if (np == null) continue;
                             foreach (var ent in np.SubKeyNames())
                             {
-                                var ek = np.Open(ent);
+                                using var ek = np.Open(ent);
                                 if (ek == null) continue;
                                 if (IsGroup(ek))                       // Ordner mit App-Namen darunter
                                 {
                                     foreach (var child in ek.SubKeyNames())
                                     {
-                                        var ck = ek.Open(child);
+                                        using var ck = ek.Open(child);
                                         if (ck != null) res.Entries.Add(MakeEntry(ck, cap, source, child, false, now));
                                     }
                                 }
@@ -358,7 +358,7 @@ namespace GarsaDex
                         }
                         else
                         {
-                            var pk = capKey.Open(name);
+                            using var pk = capKey.Open(name);
                             if (pk == null) continue;
                             res.Entries.Add(MakeEntry(pk, cap, source, name, true, now));
                         }
@@ -367,6 +367,7 @@ namespace GarsaDex
                 }
             }
             catch (Exception ex) { res.Warnings.Add(Caps.Label(cap) + " (" + source + ") nicht lesbar: " + ex.Message); }
+            finally { capKey?.Dispose(); }
         }
 
         /// <summary>

@@ -52,6 +52,7 @@ namespace GarsaDex
         private HashSet<string> prevInUse;
         private bool exiting;
         private bool reloading;
+        private Font chipBold;  // shared by every chip, so a rebuild allocates no new font
 
         public MainForm()
         {
@@ -350,6 +351,10 @@ namespace GarsaDex
         private void Fill()
         {
             if (last == null) return;
+            // The selection is remembered by capability, hive and key, because every item is
+            // recreated below.
+            AccessEntry sel = list.SelectedItems.Count > 0 ? list.SelectedItems[0].Tag as AccessEntry : null;
+            ListViewItem keep = null;
             list.BeginUpdate();
             list.Items.Clear();
             int n = 0;
@@ -371,16 +376,17 @@ namespace GarsaDex
                 item.ForeColor = RecentOpen(e) ? Theme.Danger : e.InUse ? Theme.Warning : Theme.Muted;
                 list.Items.Add(item);
                 n++;
+                if (sel != null && e.Capability == sel.Capability && e.Source == sel.Source && e.Key == sel.Key) keep = item;
             }
             list.EndUpdate();
-            detail.Text = "";
+            if (keep != null) keep.Selected = true; else detail.Text = "";
             string rtxt = rangeHours == 24 ? "letzten 24 Stunden" : rangeHours == 168 ? "letzten 7 Tagen" : "letzten 30 Tagen";
             lblEmpty.ForeColor = Theme.Success;
             lblEmpty.Text = n == 0 ? "Keine Zugriffe in den " + rtxt + " ✓" : "";
             lblEmpty.Visible = n == 0;
             list.Visible = n > 0;
             string note = Consent.StateLine(last);
-            status.Text = n + " Einträge angezeigt (gelesen " + DateTime.Now.ToString("HH:mm:ss") + ")."
+            status.Text = n + " Einträge angezeigt (gelesen " + last.NowUtc.ToLocalTime().ToString("HH:mm:ss") + ")."
                 + (last.Warnings.Count > 0 ? " " + last.Warnings.Count + " Hinweis(e): " + last.Warnings[0] : "")
                 + (note.Length > 0 ? " " + note : "");
             FillChips();
@@ -399,8 +405,9 @@ namespace GarsaDex
 
         private void FillChips()
         {
-            chips.Controls.Clear();
+            foreach (Control old in chips.Controls.Cast<Control>().ToList()) { chips.Controls.Remove(old); old.Dispose(); }
             if (last == null) return;
+            if (chipBold == null) chipBold = new Font(Theme.Body, FontStyle.Bold);
             DateTime cut = last.NowUtc.AddHours(-rangeHours);
             Action<string, string> add = delegate(string icon, string cap)
             {
@@ -410,7 +417,7 @@ namespace GarsaDex
                 int n = last.Entries.Count(delegate(AccessEntry e) { return e.Capability == cap && e.StartUtc != null && e.StartUtc.Value >= cut; });
                 Panel p = new Panel { Height = 26, Width = 210, BackColor = Theme.Surface2, Margin = new Padding(0, 0, 8, 0), Padding = new Padding(8, 4, 8, 4) };
                 Label l1 = new Label { AutoSize = true, Text = icon + "  " + Caps.Label(cap) + ": ", ForeColor = Theme.Text };
-                Label l2 = new Label { AutoSize = true, Text = n.ToString(), ForeColor = n > 0 ? Theme.Accent : Theme.Muted, Font = new Font(Theme.Body, FontStyle.Bold) };
+                Label l2 = new Label { AutoSize = true, Text = n.ToString(), ForeColor = n > 0 ? Theme.Accent : Theme.Muted, Font = chipBold };
                 FlowLayoutPanel fl = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
                 fl.Controls.Add(l1);
                 fl.Controls.Add(l2);

@@ -365,9 +365,9 @@ namespace GarsaDex
         {
             if (last == null)
                 return;
-            // The selection is remembered by capability and name, not by item, because every
-            // ListViewItem is recreated below.
-            string selKey = null; if (list.SelectedItems.Count > 0 && list.SelectedItems[0].Tag is AccessEntry) { var se = (AccessEntry)list.SelectedItems[0].Tag; selKey = se.Capability + "\t" + se.Name; }
+            // The selection is remembered by capability, hive and key, not by item, because every
+            // ListViewItem is recreated below; two programs may share a name.
+            string selKey = null; if (list.SelectedItems.Count > 0 && list.SelectedItems[0].Tag is AccessEntry) { var se = (AccessEntry)list.SelectedItems[0].Tag; selKey = se.Capability + "\t" + se.Source + "\t" + se.Key; }
             int topIndex = list.TopItem != null ? list.TopItem.Index : 0;
             ListViewItem preserved = null;
             list.BeginUpdate(); list.Items.Clear();
@@ -399,7 +399,7 @@ namespace GarsaDex
                 li.ForeColor = Theme.HighContrast ? SystemColors.WindowText : RecentOpen(e) ? Theme.Danger : e.InUse ? Theme.Warning : Theme.Muted;
                 list.Items.Add(li);
                 count++;
-                if (selKey != null && (e.Capability + "\t" + e.Name) == selKey) preserved = li;
+                if (selKey != null && (e.Capability + "\t" + e.Source + "\t" + e.Key) == selKey) preserved = li;
             }
             // Scrolling is restored only when the old top index still exists in the new, possibly
             // shorter list. Any failure while setting TopItem is ignored.

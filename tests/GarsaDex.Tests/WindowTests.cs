@@ -133,6 +133,15 @@ namespace GarsaDex.Tests
                     string detail = Get<TextBox>(f, "detail").Text;
                     Assert.StartsWith(name + " - Kamera\r\nPfad: c:\\test\\" + name + "\r\n\r\nLetzter aufgezeichneter Zugriff auf Kamera begann vor 5 min", detail);
                     Assert.True(Get<TextBox>(f, "detail").ReadOnly);
+                    // A new read keeps the chosen row, also beside another program of the same name.
+                    string dup = rec.Tag + "dup.exe";
+                    rec.Key("webcam", @"NonPackaged\C:#A#" + dup, "Allow", 3, 2).Dispose();
+                    rec.Key("webcam", @"NonPackaged\C:#B#" + dup, "Allow", 4, 3).Dispose();
+                    Get<Button>(f, "btnRefresh").PerformClick();
+                    ListView list = Get<ListView>(f, "list");
+                    list.Items.Cast<ListViewItem>().First(i => ((AccessEntry)i.Tag).Name == dup).Selected = true;
+                    Get<Button>(f, "btnRefresh").PerformClick();
+                    Assert.Equal("c:\\a\\" + dup, ((AccessEntry)list.SelectedItems[0].Tag).Path);
                 });
             }
         }
