@@ -168,7 +168,7 @@ namespace GarsaDex
                 return key.Substring(0, i);
             return key;
         }
-        public static string Friendly_(string packageName)
+        public static string FriendlyName(string packageName)
         { string v; return Friendly.TryGetValue(packageName, out v) ? v : packageName; }
     }
 
@@ -387,7 +387,7 @@ namespace GarsaDex
         {
             var e = new AccessEntry { Capability = cap, CapabilityLabel = Caps.Label(cap),
                                       Source = source, Key = key, Packaged = packaged };
-            if (packaged) { e.Name = Names.Friendly_(Names.PackageName(key)); e.Path = ""; }
+            if (packaged) { e.Name = Names.FriendlyName(Names.PackageName(key)); e.Path = ""; }
             else { e.Path = Names.PathFromKey(key); e.Name = Names.Leaf(e.Path); if (e.Name.Length == 0) e.Name = key; }
 
             var v = ak.GetValue("Value") as string ?? "";
@@ -395,7 +395,7 @@ namespace GarsaDex
 
             // The raw stop value is kept apart from the converted one to tell a missing stop apart
             // from an implausible one: only a missing stop means the access is still running.
-            var rtStop = Ft.ToLong(ak.GetValue("LastUsedTimeStop"));
+            var rawStop = Ft.ToLong(ak.GetValue("LastUsedTimeStop"));
             e.StartUtc = Ft.ToUtc(ak.GetValue("LastUsedTimeStart"));
             e.StopUtc = Ft.ToUtc(ak.GetValue("LastUsedTimeStop"));
 
@@ -403,7 +403,7 @@ namespace GarsaDex
             {
                 // A stop that exists but is out of range or earlier than the start gives
                 // Incomplete, so no misleading duration is shown.
-                if (!rtStop.HasValue) e.InUse = true;                     // Start gesetzt, Stop fehlt
+                if (!rawStop.HasValue) e.InUse = true;                     // Start gesetzt, Stop fehlt
                 else if (e.StopUtc.HasValue && e.StopUtc.Value >= e.StartUtc.Value)
                     e.Duration = e.StopUtc.Value - e.StartUtc.Value;     // NUR bei sicherem Start und Ende
                 else e.Incomplete = true;                                 // Stop vor Start: keine Dauer anzeigen
