@@ -59,8 +59,8 @@ namespace GarsaDex
             }
             finally
             {
-                (cuStore as IDisposable)?.Dispose();
-                (lmStore as IDisposable)?.Dispose();
+                cuStore?.Dispose();
+                lmStore?.Dispose();
             }
         }
 
@@ -107,8 +107,7 @@ namespace GarsaDex
 
                         // The count covers only the filtered entries, not everything that was
                         // read.
-                        int n = result.Count;
-                        Out(n + " Einträge mit aufgezeichnetem Zugriff. Windows protokolliert nicht alle Zugriffe.");
+                        Out(result.Count + " Einträge mit aufgezeichnetem Zugriff. Windows protokolliert nicht alle Zugriffe.");
                         if (csv != null) { Csv.Save(csv, result); Out("Gespeichert: " + csv); }
                         return 0;
                     }
