@@ -380,9 +380,9 @@ namespace GarsaDex
             }
             list.EndUpdate();
             if (keep != null) keep.Selected = true; else detail.Text = "";
-            string rtxt = rangeHours == 24 ? "letzten 24 Stunden" : rangeHours == 168 ? "letzten 7 Tagen" : "letzten 30 Tagen";
+            string rangeText = rangeHours == 24 ? "letzten 24 Stunden" : rangeHours == 168 ? "letzten 7 Tagen" : "letzten 30 Tagen";
             lblEmpty.ForeColor = Theme.Success;
-            lblEmpty.Text = n == 0 ? "Keine Zugriffe in den " + rtxt + " ✓" : "";
+            lblEmpty.Text = n == 0 ? "Keine Zugriffe in den " + rangeText + " ✓" : "";
             lblEmpty.Visible = n == 0;
             list.Visible = n > 0;
             string note = Consent.StateLine(last);
@@ -452,14 +452,14 @@ namespace GarsaDex
             // Banner: "aktiv" nur, wenn ein Zugriff ohne protokolliertes Ende
             // innerhalb der letzten 15 Min. begonnen hat. Entscheidung ueber ALLE
             // Zugriffe, damit die Warnung nicht im Zeitraum-Filter untergeht.
-            List<AccessEntry> uns = (last == null ? new AccessEntry[0] : last.Entries).Where(delegate(AccessEntry e) { return e.InUse; }).ToList();
+            List<AccessEntry> inUse = (last == null ? new AccessEntry[0] : last.Entries).Where(delegate(AccessEntry e) { return e.InUse; }).ToList();
             // When no entry is in use across all entries, the filtered view is checked again. It
             // is a subset of the same entries, so this second pass finds nothing new, and the
             // outcome equals the empty list.
-            if (uns.Count == 0) uns = Filtered().Where(delegate(AccessEntry e) { return e.InUse; }).ToList();
+            if (inUse.Count == 0) inUse = Filtered().Where(delegate(AccessEntry e) { return e.InUse; }).ToList();
             // Only entries in use that started within the last 15 minutes count as live. Only they
             // turn the banner red and only they feed the tray balloon comparison.
-            List<AccessEntry> live = uns.Where(RecentOpen).ToList();
+            List<AccessEntry> live = inUse.Where(RecentOpen).ToList();
             if (live.Count > 0)
             {
                 shield.BackColor = Theme.Tint(Theme.Surface, Theme.Danger, 12);
@@ -467,7 +467,7 @@ namespace GarsaDex
                 lblShield.Text = "Möglicherweise aktiv JETZT laut Windows-Protokoll – " + live[0].Name
                     + (live[0].CapabilityLabel.Length > 0 ? " (" + live[0].CapabilityLabel + ")" : "");
             }
-            else if (uns.Count > 0)
+            else if (inUse.Count > 0)
             {
                 shield.BackColor = Theme.Tint(Theme.Surface, Theme.Warning, 12);
                 lblShield.ForeColor = Theme.Warning;
