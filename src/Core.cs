@@ -403,7 +403,7 @@ namespace GarsaDex
             {
                 // A stop that exists but is out of range or earlier than the start gives
                 // Incomplete, so no misleading duration is shown.
-                if (!rawStop.HasValue) e.InUse = true;                     // Start gesetzt, Stop fehlt
+                if (!rawStop.HasValue) e.InUse = true;                    // Start gesetzt, Stop fehlt
                 else if (e.StopUtc.HasValue && e.StopUtc.Value >= e.StartUtc.Value)
                     e.Duration = e.StopUtc.Value - e.StartUtc.Value;     // NUR bei sicherem Start und Ende
                 else e.Incomplete = true;                                 // Stop vor Start: keine Dauer anzeigen
